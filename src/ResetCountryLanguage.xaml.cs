@@ -1,0 +1,59 @@
+using _raltaVan.Class;
+using Microsoft.Maui.Controls;
+using System.Reflection;
+
+namespace _raltaVan;
+
+public partial class ResetCountryLanguage : ContentPage
+{
+    /// <summary>
+    /// Static field always refers to the web view of the latest instance, replaced in the
+    /// constructor.
+    /// </summary>
+    static WebView webView = new WebView();
+    static string Language = string.Empty;
+
+    public ResetCountryLanguage()
+	{
+        Language = SecureStorage.Default.GetAsync("_lang").Result;
+        InitializeComponent();
+        webView = new WebView();
+        webView.Navigating += OnNavigating;
+
+        Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("_raltaVan.Resources.Raw.raltavan-reset-country.html");
+        using (var reader = new StreamReader(stream))
+        {
+            var HtmlLogo = reader.ReadToEnd();
+            if (string.IsNullOrEmpty(Common.CONFIG.LIVECHAT.@default))
+            {
+                HtmlLogo = HtmlLogo.Replace("cs-call", "cs-call hide");
+            }
+            else
+            {
+                HtmlLogo = HtmlLogo.Replace("@cscalllink", Common.CONFIG.LIVECHAT.@default);
+            }
+
+            HtmlLogo = HtmlLogo.Replace("@resetcountry", Common.GetLanguageString(Language, "ResetCountry"));
+            HtmlLogo = HtmlLogo.Replace("@countryreset", Common.GetLanguageString(Language, "CountryReset"));
+            // Longer placeholders are replaced first; "@reset" is a prefix of "@resetcountry", so
+            // reversing the order would corrupt those.
+            HtmlLogo = HtmlLogo.Replace("@reset", Common.GetLanguageString(Language, "Reset"));
+
+            webView.Source = new HtmlWebViewSource { Html = HtmlLogo };
+        }
+        Content = webView;
+    }
+
+    private async void OnNavigating(object sender, WebNavigatingEventArgs e)
+    {
+        string url = e.Url;
+        e.Cancel = true;
+        // Confirming the reset clears all secure storage, including credentials and PIN, before
+        // choosing country and language again.
+        if (url.Contains("reset.html"))
+        {
+            SecureStorage.Default.RemoveAll();
+            await Navigation.PushAsync(new CountryLanguage());
+        }
+    }
+}
