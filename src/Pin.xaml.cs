@@ -1,6 +1,7 @@
 using System.Reflection;
 using _raltaVan.Class;
 using CommunityToolkit.Maui.Alerts;
+using CommunityToolkit.Maui.Core;
 using Newtonsoft.Json;
 
 namespace _raltaVan;
