@@ -12,7 +12,7 @@ namespace _raltaVan
 
             // Blocks on the remote settings download; the random query suffix keeps each request
             // distinct. Every page reads Common.CONFIG, so this must run before any page is built.
-            Common.CONFIG = JsonConvert.DeserializeObject<Common.Configuration>(Common.GetAsync($"https://app-config.example/appjson/app.json?v{Common.GenerateRandomString(6)}").Result);
+            Common.CONFIG = JsonConvert.DeserializeObject<Common.Configuration>(Common.GetAsync($"{Common.Setting("APP_CONFIG_URL", "https://app-config.example/")}appjson/app.json?v{Common.GenerateRandomString(6)}").Result);
             Common.GetLanguageStrings();
 
             // Goes to the PIN page only when all five stored values are present; any missing value
