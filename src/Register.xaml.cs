@@ -114,7 +114,9 @@ public partial class Register : ContentPage
                             {
                                 newErr += Environment.NewLine;
                             }
+                            newErr += err;
                         }
+                        await DisplayAlert(Common.GetLanguageString(Language, "Error"), newErr, Common.GetLanguageString(Language, "Close"));
                     }
                     else
                     {
