@@ -114,6 +114,10 @@ namespace _raltaVan
 
                 await Navigation.PushAsync(new Pin());
             }
+            else if (Common.IsLiveChat(_url))
+            {
+                await Launcher.OpenAsync(_url);
+            }
         }
         DateTime lastBackPressed = DateTime.MinValue;
         bool isPressedOnce = false;

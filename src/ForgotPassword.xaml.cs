@@ -55,8 +55,8 @@ namespace _raltaVan
         protected async void OnNavigating(object sender, WebNavigatingEventArgs e)
         {
             var _url = e.Url;
-            // All web navigation is cancelled and handled here; any URL other than login or
-            // register counts as a reset submit.
+            // All web navigation is cancelled and handled here; any URL other than login, register
+            // or the live-chat link counts as a reset submit.
             e.Cancel = true;
             if (_url.Contains("login.html") || _url.Contains("login.html"))
             {
@@ -65,6 +65,10 @@ namespace _raltaVan
             else if (_url.Contains("register.html") || _url.Contains("register.html"))
             {
                 await Navigation.PushAsync(new Register());
+            }
+            else if (Common.IsLiveChat(_url))
+            {
+                await Launcher.OpenAsync(_url);
             }
             else
             {

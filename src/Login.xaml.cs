@@ -70,7 +70,8 @@ namespace _raltaVan
         {
             var _url = e.Url;
             // Navigation is cancelled; register, forgot-password and reset links open native
-            // pages, and anything else is treated as a login submit.
+            // pages, the live-chat link opens outside the app, and anything else is treated as a
+            // login submit.
             e.Cancel = true;
 
             if (_url.Contains("register.html"))
@@ -84,6 +85,10 @@ namespace _raltaVan
             else if (_url.Contains("resetcountrylang.html"))
             {
                 await Navigation.PushAsync(new ResetCountryLanguage());
+            }
+            else if (Common.IsLiveChat(_url))
+            {
+                await Launcher.OpenAsync(_url);
             }
             else
             {

@@ -113,7 +113,7 @@ public partial class Pin : ContentPage
 
     /// <summary>
     /// Every navigation from the page is cancelled and treated as a submit signal; the URL only
-    /// matters for the reset link.
+    /// matters for the reset and live-chat links.
     /// </summary>
     protected async void OnNavigating(object sender, WebNavigatingEventArgs e)
     {
@@ -123,6 +123,10 @@ public partial class Pin : ContentPage
         if (url.Contains("resetcountrylang.html"))
         {
             await Navigation.PushAsync(new ResetCountryLanguage());
+        }
+        else if (Common.IsLiveChat(url))
+        {
+            await Launcher.OpenAsync(url);
         }
         else if (PinToBeConfirm)
         {

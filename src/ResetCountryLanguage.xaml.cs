@@ -55,5 +55,9 @@ public partial class ResetCountryLanguage : ContentPage
             SecureStorage.Default.RemoveAll();
             await Navigation.PushAsync(new CountryLanguage());
         }
+        else if (Common.IsLiveChat(url))
+        {
+            await Launcher.OpenAsync(url);
+        }
     }
 }

@@ -90,15 +90,27 @@ public class AppTests
     string ToLogin(Phone phone, string country = "my/english.html") =>
         Run(phone, $"tap {country}", "fill hidEnteredPass 1234", "tap pin.html", "fill hidEnteredPass 1234", "tap pin.html");
 
+    /// <summary>
+    /// The live-chat link opens in another app and is not taken for the page's form.
+    /// </summary>
+    void TapsLiveChat(Phone phone)
+    {
+        var output = Run(phone, $"tap {Site}livechat");
+        Assert.Contains($"open: {Site}livechat", output);
+        Assert.DoesNotContain("script:", output);
+    }
+
     [Fact]
     public void SplashGivesWayToCountryPageOrToPinPageWhenAllIsStored()
     {
-        Start();
+        var phone = Start();
         Assert.StartsWith("== ContentPage\nraltaVan", screen.ToString());
         Assert.Matches("== CountryLanguage(.|\n)*Cambodia(.|\n)*Live chat", Last(screen.ToString()));
+        TapsLiveChat(phone);
 
-        Start(SignedIn("nobody"));
+        phone = Start(SignedIn("nobody"));
         Assert.StartsWith("== Pin\nEnter your PIN", Last(screen.ToString()));
+        TapsLiveChat(phone);
     }
 
     [Fact]
@@ -132,6 +144,7 @@ public class AppTests
         Member("larry", "Larry");
         var phone = Start();
         ToLogin(phone);
+        TapsLiveChat(phone);
         var output = Run(phone, "fill txtUsrnm larry", "fill fr_pass pw", "tap submit");
         Assert.Equal(("larry", "pw"), (Stored()["_username"], Stored()["_password"]));
         Assert.StartsWith("== WebViewContent\nWelcome, Larry", Last(output));
@@ -154,7 +167,10 @@ public class AppTests
         Member("fred", "Fred");
         var phone = Start();
         ToLogin(phone);
-        Assert.StartsWith("== ForgotPassword", Last(Run(phone, "tap forgotpassword.html", "fill fr_email nobody@example.com", "tap submit")));
+        Run(phone, "tap forgotpassword.html");
+        TapsLiveChat(phone);
+        var output = Run(phone, "fill fr_email nobody@example.com", "tap submit");
+        Assert.StartsWith("== ForgotPassword", Last(output));
         Assert.StartsWith("== Login", Last(Run(phone, "fill fr_email fred@example.com", "tap submit")));
     }
 
@@ -163,6 +179,7 @@ public class AppTests
     {
         var phone = Start(SignedIn("nobody"));
         Assert.StartsWith("== ResetCountryLanguage\nReset Country", Last(Run(phone, "tap resetcountrylang.html")));
+        TapsLiveChat(phone);
         var output = Run(phone, "tap reset.html");
         Assert.Empty(Stored());
         Assert.StartsWith("== CountryLanguage", Last(output));

@@ -38,6 +38,14 @@ namespace _raltaVan.Class
             return await response.Content.ReadAsStringAsync().ConfigureAwait(false);
         }
 
+        /// <summary>
+        /// Whether an address is the live-chat link that the pages are filled with.
+        /// </summary>
+        public static bool IsLiveChat(string url)
+        {
+            return !string.IsNullOrEmpty(CONFIG.LIVECHAT.@default) && url.StartsWith(CONFIG.LIVECHAT.@default);
+        }
+
         public static string GenerateRandomString(int length)
         {
             const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";

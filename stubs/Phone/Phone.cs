@@ -1,7 +1,7 @@
 // Stand-in for the Android phone, which can't run here: it hosts the real App as Android does and
 // does Android's part for it, and no more: the UI thread with its timers, secure storage kept in a
-// file, device info, the web views (shown as text, with the fields typed into them), alerts, the
-// back button and quitting. Commands: fill ID TEXT, tap URL, back.
+// file, device info, the web views (shown as text, with the fields typed into them), alerts, links
+// opened in another app, the back button and quitting. Commands: fill ID TEXT, tap URL, back.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Reflection;
@@ -10,6 +10,7 @@ using System.Text.RegularExpressions;
 using _raltaVan;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Devices;
@@ -38,6 +39,7 @@ public class Phone
         DispatcherProvider.SetCurrent(loop);
         SetInternal(typeof(SecureStorage), "SetDefault", new FileStorage(Environment.GetEnvironmentVariable("PHONE_STORAGE") ?? "phone-storage.json"));
         SetInternal(typeof(DeviceInfo), "SetCurrent", new AndroidDevice());
+        SetInternal(typeof(Launcher), "SetDefault", new Opener());
         context = new MauiContext(new ServiceCollection()
             .AddKeyedSingleton<Func<Page, AlertArguments, Task<bool>>>("Microsoft.Maui.Controls.DisplayAlert", (page, alert) =>
             {
@@ -362,4 +364,20 @@ class AndroidDevice : IDeviceInfo
     public DevicePlatform Platform => DevicePlatform.Android;
     public DeviceIdiom Idiom => DeviceIdiom.Phone;
     public DeviceType DeviceType => DeviceType.Virtual;
+}
+
+/// <summary>
+/// Another app that opens a link, such as the browser: the phone prints the link.
+/// </summary>
+class Opener : ILauncher
+{
+    public Task<bool> OpenAsync(Uri uri)
+    {
+        Console.WriteLine($"open: {uri}");
+        return Task.FromResult(true);
+    }
+
+    public Task<bool> CanOpenAsync(Uri uri) => throw new NotImplementedException();
+    public Task<bool> OpenAsync(OpenFileRequest request) => throw new NotImplementedException();
+    public Task<bool> TryOpenAsync(Uri uri) => throw new NotImplementedException();
 }
