@@ -85,10 +85,15 @@ namespace _raltaVan
                 string response = await Common.FormPostAsync($"{Common.CONFIG.DOMAIN[Country]}a/forgetPassword", framecontent);
                 var _obj = JsonConvert.DeserializeObject<Common.Response>(response);
                 // Only status 0 moves on to the login page; other statuses leave the user on this
-                // page.
+                // page with the site's message.
                 if (_obj.status == 0)
                 {
                     await Navigation.PushAsync(new Login());
+                }
+                else
+                {
+                    await webView.EvaluateJavaScriptAsync("document.getElementById('loading').style.display = 'none';");
+                    await DisplayAlert(Common.GetLanguageString(Language, "Error"), Common.GetErrorStringOtherLanguage(_obj.msg, Language), Common.GetLanguageString(Language, "Close"));
                 }
             }
 

@@ -189,6 +189,12 @@ public partial class Pin : ContentPage
                         await Navigation.PushModalAsync(new Loading(), false);
                     }
                 }
+                else
+                {
+                    js = "document.getElementById('vertical-centered-box').classList.remove('blur'); document.getElementById('spinner-centered-box').classList.add('hide');";
+                    await webView.EvaluateJavaScriptAsync(js);
+                    await DisplayAlert(Common.GetLanguageString(Language, "Error"), Common.GetErrorStringOtherLanguage(result.msg, Language), Common.GetLanguageString(Language, "Close"));
+                }
             }
             else
             {

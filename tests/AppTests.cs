@@ -170,6 +170,7 @@ public class AppTests
         Run(phone, "tap forgotpassword.html");
         TapsLiveChat(phone);
         var output = Run(phone, "fill fr_email nobody@example.com", "tap submit");
+        Assert.Contains("script: document.getElementById('loading').style.display = 'none';\nalert: Error: Email address not found. [Close]", output);
         Assert.StartsWith("== ForgotPassword", Last(output));
         Assert.StartsWith("== Login", Last(Run(phone, "fill fr_email fred@example.com", "tap submit")));
     }
@@ -196,7 +197,7 @@ public class AppTests
     }
 
     [Fact]
-    public void WrongPinOrMismatchedConfirmFailsAndStoresNothing()
+    public void WrongPinMismatchedConfirmOrRefusedSignInFailsAndStoresNothing()
     {
         var phone = Start();
         var output = Run(phone, "tap my/english.html", "fill hidEnteredPass 1234", "tap pin.html", "fill hidEnteredPass 9999", "tap pin.html");
@@ -205,6 +206,10 @@ public class AppTests
 
         output = Run(Start(SignedIn("nobody")), "fill hidEnteredPass 0000", "tap pin.html");
         Assert.Contains("script: FailedAnimation()\nscript: updateLabel('Enter your PIN')", output);
+        Assert.StartsWith("== Pin", Last(output));
+
+        output = Run(Start(SignedIn("nobody")), "fill hidEnteredPass 1234", "tap pin.html");
+        Assert.Contains("classList.add('hide');\nalert: Error: Invalid username or password. [Close]", output);
         Assert.StartsWith("== Pin", Last(output));
     }
 
