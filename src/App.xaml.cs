@@ -13,19 +13,19 @@ namespace _raltaVan
             InitializeComponent();
             // The splash page is a plain web view of bundled HTML shown before any remote settings
             // are loaded.
-            var w = new WebView();
-            using (var s = new StreamReader(Assembly.GetExecutingAssembly()
+            var webView = new WebView();
+            using (var stream = new StreamReader(Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("_raltaVan.Resources.Raw.raltavan_app-loading-A.html")))
             {
-                var c = s.ReadToEnd();
-                w.Source = new HtmlWebViewSource
+                var html = stream.ReadToEnd();
+                webView.Source = new HtmlWebViewSource
                 {
-                    Html = c
+                    Html = html
                 };
             }
             MainPage = new ContentPage
             {
-                Content = w
+                Content = webView
             };
 
             // After seven seconds the shell replaces the splash; returning false stops the timer

@@ -74,26 +74,26 @@ namespace _raltaVan
             {
                 // Shows the page's loading element before reading the email field and posting.
                 await webView.EvaluateJavaScriptAsync("document.getElementById('loading').style.display = 'block';");
-                var _txtEmai = await webView.EvaluateJavaScriptAsync("document.getElementById('fr_email').value");
+                var _txtEmail = await webView.EvaluateJavaScriptAsync("document.getElementById('fr_email').value");
 
-                var framecontent = new List<KeyValuePair<string, string>>();
-                framecontent.Add(new KeyValuePair<string, string>("fr_email", _txtEmai));
-                framecontent.Add(new KeyValuePair<string, string>("fr_action", "submit"));
-                framecontent.Add(new KeyValuePair<string, string>("device", "app"));
+                var formData = new List<KeyValuePair<string, string>>();
+                formData.Add(new KeyValuePair<string, string>("fr_email", _txtEmail));
+                formData.Add(new KeyValuePair<string, string>("fr_action", "submit"));
+                formData.Add(new KeyValuePair<string, string>("device", "app"));
                 // The server address is chosen by the stored country code, so that code must exist
                 // as a key in the config domain map.
-                string response = await Common.FormPostAsync($"{Common.CONFIG.DOMAIN[Country]}a/forgetPassword", framecontent);
-                var _obj = JsonConvert.DeserializeObject<Common.Response>(response);
+                string response = await Common.FormPostAsync($"{Common.CONFIG.DOMAIN[Country]}a/forgetPassword", formData);
+                var result = JsonConvert.DeserializeObject<Common.Response>(response);
                 // Only status 0 moves on to the login page; other statuses leave the user on this
                 // page with the site's message.
-                if (_obj.status == 0)
+                if (result.status == 0)
                 {
                     await Navigation.PushAsync(new Login());
                 }
                 else
                 {
                     await webView.EvaluateJavaScriptAsync("document.getElementById('loading').style.display = 'none';");
-                    await DisplayAlert(Common.GetLanguageString(Language, "Error"), Common.GetErrorStringOtherLanguage(_obj.msg, Language), Common.GetLanguageString(Language, "Close"));
+                    await DisplayAlert(Common.GetLanguageString(Language, "Error"), Common.GetErrorStringOtherLanguage(result.msg, Language), Common.GetLanguageString(Language, "Close"));
                 }
             }
 

@@ -96,24 +96,24 @@ namespace _raltaVan
                 string _txtUsrnm = await webView.EvaluateJavaScriptAsync("document.getElementById('txtUsrnm').value;");
                 var _txtPwd = await webView.EvaluateJavaScriptAsync("document.getElementById('fr_pass').value;");
                 
-                var framecontent = new List<KeyValuePair<string, string>>();
-                framecontent.Add(new KeyValuePair<string, string>("fr_username", _txtUsrnm));
-                framecontent.Add(new KeyValuePair<string, string>("fr_password", _txtPwd));
-                framecontent.Add(new KeyValuePair<string, string>("device", "app"));
+                var formData = new List<KeyValuePair<string, string>>();
+                formData.Add(new KeyValuePair<string, string>("fr_username", _txtUsrnm));
+                formData.Add(new KeyValuePair<string, string>("fr_password", _txtPwd));
+                formData.Add(new KeyValuePair<string, string>("device", "app"));
                 
-                string response = await Common.FormPostAsync($"{Common.CONFIG.DOMAIN[Country]}a/login", framecontent);
+                string response = await Common.FormPostAsync($"{Common.CONFIG.DOMAIN[Country]}a/login", formData);
 
-                var _obj = JsonConvert.DeserializeObject<Common.Response>(response);
+                var result = JsonConvert.DeserializeObject<Common.Response>(response);
                 // Status 0 means success; only then are the credentials saved, so the PIN page is
                 // offered at the next start.
-                if (_obj.status == 0)
+                if (result.status == 0)
                 {
                     await SecureStorage.Default.SetAsync("_username", _txtUsrnm);
                     await SecureStorage.Default.SetAsync("_password", _txtPwd);
 
                     // The single sign-on token from the response opens the site in the chosen
                     // language.
-                    string url = $"{Common.CONFIG.DOMAIN[Country]}services/sso.php?token={_obj.d.ssoToken}&device=app&lang={Language}";
+                    string url = $"{Common.CONFIG.DOMAIN[Country]}services/sso.php?token={result.d.ssoToken}&device=app&lang={Language}";
 
                     await Navigation.PushAsync(new WebViewContent(url));
                     
@@ -127,7 +127,7 @@ namespace _raltaVan
                 else
                 {
                     // Failure messages are translated into the stored language before display.
-                    await DisplayAlert(Common.GetLanguageString(Language, "Error"), Common.GetErrorStringOtherLanguage(_obj.msg, Language), Common.GetLanguageString(Language, "Close"));
+                    await DisplayAlert(Common.GetLanguageString(Language, "Error"), Common.GetErrorStringOtherLanguage(result.msg, Language), Common.GetLanguageString(Language, "Close"));
                 }
             }
         }

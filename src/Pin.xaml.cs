@@ -58,29 +58,29 @@ public partial class Pin : ContentPage
 
         using (var reader = new StreamReader(stream))
         {
-            var HtmlLogo = reader.ReadToEnd();
+            var html = reader.ReadToEnd();
             // Order matters: the placeholder is first replaced with the enter-PIN text, then that
             // text itself is swapped when in setup mode.
-            HtmlLogo = HtmlLogo.Replace("@PINAction", EnterPin);
+            html = html.Replace("@PINAction", EnterPin);
             if (IsNewSetup)
             {
-                HtmlLogo = HtmlLogo.Replace(EnterPin, EnterNewPin);
+                html = html.Replace(EnterPin, EnterNewPin);
             }
 
             // With no live-chat link, the call element is hidden by appending a class to every
             // "cs-call" occurrence in the markup.
             if (string.IsNullOrEmpty(Common.CONFIG.LIVECHAT.@default))
             {
-                HtmlLogo = HtmlLogo.Replace("cs-call", "cs-call hide");
+                html = html.Replace("cs-call", "cs-call hide");
             }
             else
             {
-                HtmlLogo = HtmlLogo.Replace("@cscalllink", Common.CONFIG.LIVECHAT.@default);
+                html = html.Replace("@cscalllink", Common.CONFIG.LIVECHAT.@default);
             }
 
-            HtmlLogo = HtmlLogo.Replace("@resetcountrylanguage", Common.GetLanguageString(Language, "ResetCountryLanguage"));
+            html = html.Replace("@resetcountrylanguage", Common.GetLanguageString(Language, "ResetCountryLanguage"));
 
-            webView.Source = new HtmlWebViewSource { Html = HtmlLogo };
+            webView.Source = new HtmlWebViewSource { Html = html };
         }
 
         Content = webView;

@@ -25,8 +25,8 @@ public partial class Register : ContentPage
 
         using (var reader = new StreamReader(stream))
         {
-            var HtmlLogo = reader.ReadToEnd();
-            webView.Source = new HtmlWebViewSource { Html = HtmlLogo };
+            var html = reader.ReadToEnd();
+            webView.Source = new HtmlWebViewSource { Html = html };
         }
         Content = webView;
     }

@@ -23,23 +23,23 @@ public partial class ResetCountryLanguage : ContentPage
         Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("_raltaVan.Resources.Raw.raltavan-reset-country.html");
         using (var reader = new StreamReader(stream))
         {
-            var HtmlLogo = reader.ReadToEnd();
+            var html = reader.ReadToEnd();
             if (string.IsNullOrEmpty(Common.CONFIG.LIVECHAT.@default))
             {
-                HtmlLogo = HtmlLogo.Replace("cs-call", "cs-call hide");
+                html = html.Replace("cs-call", "cs-call hide");
             }
             else
             {
-                HtmlLogo = HtmlLogo.Replace("@cscalllink", Common.CONFIG.LIVECHAT.@default);
+                html = html.Replace("@cscalllink", Common.CONFIG.LIVECHAT.@default);
             }
 
-            HtmlLogo = HtmlLogo.Replace("@resetcountry", Common.GetLanguageString(Language, "ResetCountry"));
-            HtmlLogo = HtmlLogo.Replace("@countryreset", Common.GetLanguageString(Language, "CountryReset"));
+            html = html.Replace("@resetcountry", Common.GetLanguageString(Language, "ResetCountry"));
+            html = html.Replace("@countryreset", Common.GetLanguageString(Language, "CountryReset"));
             // Longer placeholders are replaced first; "@reset" is a prefix of "@resetcountry", so
             // reversing the order would corrupt those.
-            HtmlLogo = HtmlLogo.Replace("@reset", Common.GetLanguageString(Language, "Reset"));
+            html = html.Replace("@reset", Common.GetLanguageString(Language, "Reset"));
 
-            webView.Source = new HtmlWebViewSource { Html = HtmlLogo };
+            webView.Source = new HtmlWebViewSource { Html = html };
         }
         Content = webView;
     }
