@@ -134,9 +134,8 @@ namespace _raltaVan
             else
             {
                 pressedTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-                var cancellationTokenSource = new CancellationTokenSource();
                 // Uses English text because no language may be chosen yet on this page.
-                var toast = Toast.Make($"{Common.GetLanguageString("english", "PressBackMsg")}", ToastDuration.Short, 14);
+                var toast = Toast.Make(Common.GetLanguageString("english", "PressBackMsg"), ToastDuration.Short, 14);
                 toast.Show();
                 return true;
             }

@@ -58,11 +58,11 @@ namespace _raltaVan
             // All web navigation is cancelled and handled here; any URL other than login, register
             // or the live-chat link counts as a reset submit.
             e.Cancel = true;
-            if (_url.Contains("login.html") || _url.Contains("login.html"))
+            if (_url.Contains("login.html"))
             {
                 await Navigation.PushAsync(new Login());
             }
-            else if (_url.Contains("register.html") || _url.Contains("register.html"))
+            else if (_url.Contains("register.html"))
             {
                 await Navigation.PushAsync(new Register());
             }

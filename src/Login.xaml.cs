@@ -58,7 +58,6 @@ namespace _raltaVan
             else
             {
                 pressedTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-                var cancellationTokenSource = new CancellationTokenSource();
                 var toast = Toast.Make(Common.GetLanguageString(Language, "PressBackMsg"), ToastDuration.Short, 14);
                 toast.Show();
                 return true;

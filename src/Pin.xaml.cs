@@ -99,12 +99,7 @@ public partial class Pin : ContentPage
         else
         {
             pressedTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-            var cancellationTokenSource = new CancellationTokenSource();
-            string text = Common.GetLanguageString(Language, "PressBackMsg");
-            ToastDuration duration = ToastDuration.Short;
-            double fontSize = 14;
-
-            var toast = Toast.Make(text, duration, fontSize);
+            var toast = Toast.Make(Common.GetLanguageString(Language, "PressBackMsg"), ToastDuration.Short, 14);
             toast.Show();
             return true;
         }

@@ -42,7 +42,6 @@ public partial class Register : ContentPage
         else
         {
             pressedTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-            var cancellationTokenSource = new CancellationTokenSource();
 
             return true;
         }
