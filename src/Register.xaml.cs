@@ -122,9 +122,9 @@ public partial class Register : ContentPage
                         if (register.success != null)
                         {
 
-                            string js2 = "document.getElementById('regFormDiv').style.display = 'none';" +
+                            string js = "document.getElementById('regFormDiv').style.display = 'none';" +
                             "document.getElementById('successMsg').style.display = 'block';";
-                            await webView.EvaluateJavaScriptAsync(js2);
+                            await webView.EvaluateJavaScriptAsync(js);
 
                             // Credentials are stored first and then read back, so the follow-up
                             // login uses exactly what was saved.
@@ -143,9 +143,9 @@ public partial class Register : ContentPage
 
                             if (resultLogin.status == 0)
                             {
-                                string url2 = $"{Common.CONFIG.DOMAIN[Country]}services/sso.php?token={resultLogin.d.ssoToken}&device=app&lang={SecureStorage.Default.GetAsync("_lang").Result}";
+                                string ssoUrl = $"{Common.CONFIG.DOMAIN[Country]}services/sso.php?token={resultLogin.d.ssoToken}&device=app&lang={SecureStorage.Default.GetAsync("_lang").Result}";
 
-                                await Navigation.PushAsync(new WebViewContent(url2));
+                                await Navigation.PushAsync(new WebViewContent(ssoUrl));
                                 if (Navigation.ModalStack.Count == 0)
                                 {
                                     await Navigation.PushModalAsync(new Loading(), false);
